@@ -1,0 +1,427 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace UsbLink
+{
+  /// <summary>
+  /// Pairs a device address with the report bytes read from it; both start null.
+  /// </summary>
+  public class DeviceReport
+  {
+    public string deviceAddress;
+
+    public ByteArray reportData;
+
+    public DeviceReport()
+    {
+      this.deviceAddress = (string) null;
+      this.reportData = (ByteArray) null;
+    }
+  }
+
+  /// <summary>
+  /// A growable byte buffer; indexer and Remove accept only 0 to Count - 1 and throw
+  /// IndexOutOfRangeException outside that range.
+  /// </summary>
+  public class ByteArray
+  {
+    private List<byte> data;
+
+    /// <summary>
+    /// The bytes are copied, so later changes to the source array do not show through.
+    /// </summary>
+    public ByteArray(byte[] data)
+    {
+      List<byte> list = new List<byte>();
+      this.data = list;
+      list.AddRange((IEnumerable<byte>) data);
+      GC.KeepAlive((object) this);
+    }
+
+    public ByteArray() => this.data = new List<byte>();
+
+    public int GetLength()
+    {
+      List<byte> list = this.data;
+      if (list != null)
+      {
+        int count = list.Count;
+        GC.KeepAlive((object) this);
+        return count;
+      }
+      throw new NullReferenceException();
+    }
+
+    public byte[] GetArray()
+    {
+      List<byte> list = this.data;
+      if (list != null)
+      {
+        byte[] array = list.ToArray();
+        GC.KeepAlive((object) this);
+        return array;
+      }
+      throw new NullReferenceException();
+    }
+
+    public byte this[int index]
+    {
+      get
+      {
+        List<byte> list = this.data;
+        if (list != null)
+        {
+          if (0 <= index && index < list.Count)
+          {
+            byte num1 = this.data[index];
+            GC.KeepAlive((object) this);
+            return num1;
+          }
+          throw new IndexOutOfRangeException();
+        }
+        throw new NullReferenceException();
+      }
+      set
+      {
+        List<byte> list = this.data;
+        if (list != null)
+        {
+          if (0 <= index && index < list.Count)
+          {
+            this.data[index] = value;
+          }
+          else
+          {
+            throw new IndexOutOfRangeException();
+          }
+        }
+        else
+        {
+          throw new NullReferenceException();
+        }
+      }
+    }
+
+    public void Add(byte value)
+    {
+      List<byte> list = this.data;
+      if (list != null)
+      {
+        list.Add(value);
+        GC.KeepAlive((object) this);
+      }
+      else
+      {
+        throw new NullReferenceException();
+      }
+    }
+
+    /// <summary>
+    /// Insert lets List throw ArgumentOutOfRangeException for an index outside 0 to Count, unlike
+    /// the indexer, which throws IndexOutOfRangeException.
+    /// </summary>
+    public void Insert(int index, byte value)
+    {
+      List<byte> list = this.data;
+      if (list != null)
+      {
+        list.Insert(index, value);
+        GC.KeepAlive((object) this);
+      }
+      else
+      {
+        throw new NullReferenceException();
+      }
+    }
+
+    public void Remove(int index)
+    {
+      List<byte> list = this.data;
+      if (list != null)
+      {
+        if (0 <= index && index < list.Count)
+        {
+          this.data.RemoveAt(index);
+          GC.KeepAlive((object) this);
+        }
+        else
+        {
+          throw new IndexOutOfRangeException();
+        }
+      }
+      else
+      {
+        throw new NullReferenceException();
+      }
+    }
+
+    public void Clear()
+    {
+      List<byte> list = this.data;
+      if (list != null)
+      {
+        list.Clear();
+        GC.KeepAlive((object) this);
+      }
+      else
+      {
+        throw new NullReferenceException();
+      }
+    }
+  }
+
+  public partial class UsbHidLink : Component
+  {
+    private string deviceAddress;
+    private bool isDeviceAttached;
+    private ByteArray deviceQueryData;
+    private ByteArray deviceReportData;
+    private Thread ReadRequestThread;
+    private Thread WriteRequestThread;
+    private unsafe _SP_DEVICE_INTERFACE_DETAIL_DATA_W* detailedInterfaceDataStructure;
+    private unsafe _RTL_CRITICAL_SECTION* lockObject;
+    private IContainer components;
+
+    /// <summary>
+    /// Holds the device's reply from the last successful Init; null before that and after Final.
+    /// </summary>
+    public ByteArray QueryReport => this.deviceReportData;
+
+    public bool IsDeviceAttached
+    {
+      [return: MarshalAs(UnmanagedType.U1)]
+      get => this.isDeviceAttached;
+    }
+
+    /// <summary>
+    /// Every native pointer starts at zero so Final and DeviceRemoved can tell that nothing was
+    /// allocated yet.
+    /// </summary>
+    public unsafe UsbHidLink()
+    {
+      bool flag = false;
+      try
+      {
+        this.InitializeComponent();
+        this.lockObject = (_RTL_CRITICAL_SECTION*) 0;
+        this.detailedInterfaceDataStructure = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
+        this.isDeviceAttached = false;
+        this.ReadRequestThread = (Thread) null;
+        this.WriteRequestThread = (Thread) null;
+        this.deviceQueryData = (ByteArray) null;
+        this.deviceReportData = (ByteArray) null;
+        flag = true;
+      }
+      finally
+      {
+        // If InitializeComponent throws, the base component is disposed before the exception
+        // leaves the constructor.
+        if (!flag)
+          base.Dispose(true);
+      }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool Init(string deviceAddress, ByteArray queryData)
+    {
+      this.deviceAddress = deviceAddress;
+      this.detailedInterfaceDataStructure = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
+      this.ReadRequestThread = (Thread) null;
+      this.WriteRequestThread = (Thread) null;
+      // The lock lives in unmanaged memory so it keeps a fixed address; Final deletes and frees
+      // it, so Init and Final are meant to be called in pairs.
+      void* ptr = NativeMethods.malloc((UIntPtr) (uint) sizeof(_RTL_CRITICAL_SECTION));
+      this.lockObject = (_RTL_CRITICAL_SECTION*) ptr;
+      NativeMethods.InitializeCriticalSection((_RTL_CRITICAL_SECTION*) ptr);
+      this.isDeviceAttached = false;
+      _SP_DEVICE_INTERFACE_DETAIL_DATA_W* interfaceDataStructure = this.CheckIfPresentAndGetUSBDevicePath(deviceAddress);
+      this.detailedInterfaceDataStructure = interfaceDataStructure;
+      // A zero pointer means the device was not found; the link then stays detached and Init
+      // returns false.
+      if ((IntPtr) interfaceDataStructure != IntPtr.Zero)
+      {
+        // The device path is opened only to prove it can be reached with read and write access;
+        // the handle is closed at once and the report is fetched from the detail structure.
+        void* handle = NativeMethods.CreateFileW(&interfaceDataStructure->DevicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE, (void*) 0, NativeMethods.OPEN_EXISTING, 0u, (void*) 0);
+        // CreateFileW signals failure with INVALID_HANDLE_VALUE (-1), not with a null handle.
+        if (!((IntPtr) handle == new IntPtr(-1)))
+        {
+          NativeMethods.CloseHandle(handle);
+          ByteArray element = new ByteArray();
+          // The query and its reply are kept, and the link is marked attached, only when the
+          // report exchange succeeds; otherwise both fields keep their earlier values.
+          if (this.GetDeviceReport(this.detailedInterfaceDataStructure, queryData, ref element))
+          {
+            this.deviceQueryData = queryData;
+            this.deviceReportData = element;
+            this.DeviceAttached();
+            this.isDeviceAttached = true;
+          }
+        }
+      }
+      return this.isDeviceAttached;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool Final()
+    {
+      // Final returns false without cleanup when Init never ran or another thread holds the lock,
+      // because TryEnterCriticalSection does not wait.
+      if (this.lockObject == null || NativeMethods.TryEnterCriticalSection(this.lockObject) == 0)
+        return false;
+      try
+      {
+        try
+        {
+          this.isDeviceAttached = false;
+          void* memblock;
+          // The detail structure is unmanaged and is released with the same runtime free that
+          // DeviceRemoved uses; the pointer is zeroed so a later free cannot run twice.
+          if ((memblock = (void*) this.detailedInterfaceDataStructure) != null)
+          {
+            NativeMethods.free(memblock);
+            this.detailedInterfaceDataStructure = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
+          }
+          this.deviceQueryData = (ByteArray) null;
+          this.deviceReportData = (ByteArray) null;
+          GC.KeepAlive((object) this);
+          return true;
+        }
+        catch (Exception)
+        {
+          GC.KeepAlive((object) this);
+        }
+        return false;
+      }
+      finally
+      {
+        NativeMethods.LeaveCriticalSection(this.lockObject);
+        NativeMethods.DeleteCriticalSection(this.lockObject);
+        NativeMethods.free((void*) this.lockObject);
+        this.lockObject = (_RTL_CRITICAL_SECTION*) 0;
+      }
+    }
+
+    /// <summary>
+    /// Frees the detail structure when the device goes away; it leaves isDeviceAttached and the
+    /// stored reports unchanged.
+    /// </summary>
+    private unsafe void DeviceRemoved()
+    {
+      void* memblock;
+      if ((memblock = (void*) this.detailedInterfaceDataStructure) == null)
+        return;
+      NativeMethods.free(memblock);
+      this.detailedInterfaceDataStructure = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
+    }
+
+    private void DeviceAttached()
+    {
+    }
+
+    private void DisposeComponents()
+    {
+      if (this.components != null)
+        this.components.Dispose();
+      GC.KeepAlive((object) this);
+    }
+
+    private void InitializeComponent()
+    {
+    }
+
+    /// <summary>
+    /// Only managed child components are disposed here; the native lock and detail structure are
+    /// released only by Final.
+    /// </summary>
+    [HandleProcessCorruptedStateExceptions]
+    protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    {
+      if (disposing)
+      {
+        try
+        {
+          this.DisposeComponents();
+        }
+        finally
+        {
+          base.Dispose(true);
+        }
+      }
+      else
+        base.Dispose(false);
+    }
+  }
+
+  /// <summary>
+  /// DevicePath is the first character of a variable-length UTF-16 path that continues past the
+  /// struct, so its address is passed as the file name.
+  /// </summary>
+  [StructLayout(LayoutKind.Sequential)]
+  internal struct _SP_DEVICE_INTERFACE_DETAIL_DATA_W
+  {
+    public uint cbSize;
+    public char DevicePath;
+  }
+
+  /// <summary>
+  /// Must match the kernel32 CRITICAL_SECTION layout, since malloc uses its size and kernel32
+  /// writes into it.
+  /// </summary>
+  [StructLayout(LayoutKind.Sequential)]
+  internal struct _RTL_CRITICAL_SECTION
+  {
+    public IntPtr DebugInfo;
+    public int LockCount;
+    public int RecursionCount;
+    public IntPtr OwningThread;
+    public IntPtr LockSemaphore;
+    public UIntPtr SpinCount;
+  }
+
+  internal static unsafe class NativeMethods
+  {
+    internal const uint GENERIC_READ = 0x80000000u;
+    internal const uint GENERIC_WRITE = 0x40000000u;
+    internal const uint FILE_SHARE_READ = 0x00000001u;
+    internal const uint FILE_SHARE_WRITE = 0x00000002u;
+    internal const uint OPEN_EXISTING = 3u;
+
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void* malloc(UIntPtr size);
+
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void free(void* memblock);
+
+    [DllImport("kernel32.dll")]
+    internal static extern void InitializeCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
+
+    [DllImport("kernel32.dll")]
+    internal static extern int TryEnterCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
+
+    [DllImport("kernel32.dll")]
+    internal static extern void LeaveCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
+
+    [DllImport("kernel32.dll")]
+    internal static extern void DeleteCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern void* CreateFileW(
+      char* fileName,
+      uint desiredAccess,
+      uint shareMode,
+      void* securityAttributes,
+      uint creationDisposition,
+      uint flagsAndAttributes,
+      void* templateFile);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern int CloseHandle(void* handle);
+  }
+}
