@@ -385,6 +385,18 @@ namespace UsbLink
     public UIntPtr SpinCount;
   }
 
+  /// <summary>
+  /// One entry of a SetupAPI device interface list; cbSize must hold the struct's size.
+  /// </summary>
+  [StructLayout(LayoutKind.Sequential)]
+  internal struct _SP_DEVICE_INTERFACE_DATA
+  {
+    public uint cbSize;
+    public Guid InterfaceClassGuid;
+    public uint Flags;
+    public UIntPtr Reserved;
+  }
+
   internal static unsafe class NativeMethods
   {
     internal const uint GENERIC_READ = 0x80000000u;
@@ -392,6 +404,8 @@ namespace UsbLink
     internal const uint FILE_SHARE_READ = 0x00000001u;
     internal const uint FILE_SHARE_WRITE = 0x00000002u;
     internal const uint OPEN_EXISTING = 3u;
+    internal const uint DIGCF_PRESENT = 0x00000002u;
+    internal const uint DIGCF_DEVICEINTERFACE = 0x00000010u;
 
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
     internal static extern void* malloc(UIntPtr size);
@@ -401,6 +415,9 @@ namespace UsbLink
 
     [DllImport("kernel32.dll")]
     internal static extern void InitializeCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
+
+    [DllImport("kernel32.dll")]
+    internal static extern void EnterCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
 
     [DllImport("kernel32.dll")]
     internal static extern int TryEnterCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
@@ -423,5 +440,37 @@ namespace UsbLink
 
     [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern int CloseHandle(void* handle);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern int ReadFile(void* file, void* buffer, uint numberOfBytesToRead, uint* numberOfBytesRead, void* overlapped);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern int WriteFile(void* file, void* buffer, uint numberOfBytesToWrite, uint* numberOfBytesWritten, void* overlapped);
+
+    [DllImport("hid.dll")]
+    internal static extern void HidD_GetHidGuid(Guid* hidGuid);
+
+    [DllImport("setupapi.dll", SetLastError = true)]
+    internal static extern void* SetupDiGetClassDevsW(Guid* classGuid, char* enumerator, void* hwndParent, uint flags);
+
+    [DllImport("setupapi.dll", SetLastError = true)]
+    internal static extern int SetupDiEnumDeviceInterfaces(
+      void* deviceInfoSet,
+      void* deviceInfoData,
+      Guid* interfaceClassGuid,
+      uint memberIndex,
+      _SP_DEVICE_INTERFACE_DATA* deviceInterfaceData);
+
+    [DllImport("setupapi.dll", SetLastError = true)]
+    internal static extern int SetupDiGetDeviceInterfaceDetailW(
+      void* deviceInfoSet,
+      _SP_DEVICE_INTERFACE_DATA* deviceInterfaceData,
+      _SP_DEVICE_INTERFACE_DETAIL_DATA_W* deviceInterfaceDetailData,
+      uint deviceInterfaceDetailDataSize,
+      uint* requiredSize,
+      void* deviceInfoData);
+
+    [DllImport("setupapi.dll", SetLastError = true)]
+    internal static extern int SetupDiDestroyDeviceInfoList(void* deviceInfoSet);
   }
 }
