@@ -8,7 +8,7 @@ namespace Utilities
     /// </summary>
     public class BinImage
     {
-        public const int ROW_SIZE = 8;
+        private const int ROW_SIZE = 8;
 
         public class Row
         {

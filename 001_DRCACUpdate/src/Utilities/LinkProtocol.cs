@@ -5,21 +5,20 @@ namespace Utilities
 {
     /// <summary>
     /// The adapter's HID reports, all REPORT_LENGTH bytes: report ID, message type, command,
-    /// payload length, payload. A reply repeats the type with MESSAGE_ANSWER set and the command,
+    /// payload length, payload. A reply repeats the type with 0x80 set and the command,
     /// and carries the answer code at byte 4 and its data from byte 5.
     /// </summary>
     public static class LinkProtocol
     {
-        public const int REPORT_LENGTH = 65;
-        public const byte REPORT_ID = 0x00;
+        private const int REPORT_LENGTH = 65;
+        private const byte REPORT_ID = 0x00;
 
-        public const byte MESSAGE_REQ = 0x01;
-        public const byte MESSAGE_CMD_ACKCMD = 0x02;
-        public const byte MESSAGE_ANSWER = 0x80;
+        private const byte MESSAGE_REQ = 0x01;
+        private const byte MESSAGE_CMD_ACKCMD = 0x02;
 
-        public const byte SYSTEM_QUERY = 0x01;
-        public const byte SYSTEM_CAN_NETWORK_TABLE = 0x02;
-        public const byte SYSTEM_CAN_WRITE = 0x03;
+        private const byte SYSTEM_QUERY = 0x01;
+        private const byte SYSTEM_CAN_NETWORK_TABLE = 0x02;
+        private const byte SYSTEM_CAN_WRITE = 0x03;
 
         public const byte ACKNOWLEDGE = (byte)MessageAnswerCodes.ACK;
 
