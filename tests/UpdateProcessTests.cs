@@ -122,6 +122,11 @@ namespace DRCACUpdate.Tests
 
             Assert.Equal(new[] { 0, 4, 1, 3 }, layouts);
             Assert.Equal("update error", statuses[statuses.Count - 1]);
+
+            // A retry on a unit that answers completes.
+            process.UpdateThread((byte)3);
+
+            Assert.Equal(new[] { 0, 4, 1, 3, 1, 2 }, layouts);
         }
 
         [Fact]

@@ -112,13 +112,14 @@ namespace DRCACUpdate
         {
             if((hidLink != null) && (hidLink.IsDeviceAttached))
             {
+                updateError.Reset();
               if (binMicroImage != null)
                 {                    
                     this.BinUpdateWorker(Convert.ToByte(parameter));
                 }
 
-                // WaitOne(0) tests the event without blocking; updateError is set only by
-                // BinUpdateWorker.
+                // WaitOne(0) tests the event without blocking; updateError is cleared above for
+                // each update and set only by BinUpdateWorker.
                 if (!updateError.WaitOne(0))
                 {
                     updateStatusCallback?.Invoke("update complete, press DRC AC push button");
