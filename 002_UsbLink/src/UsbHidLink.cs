@@ -20,8 +20,8 @@ namespace UsbLink
 
     public DeviceReport()
     {
-      this.deviceAddress = (string) null;
-      this.reportData = (ByteArray) null;
+      this.deviceAddress = null;
+      this.reportData = null;
     }
   }
 
@@ -38,34 +38,26 @@ namespace UsbLink
     /// </summary>
     public ByteArray(byte[] data)
     {
-      List<byte> list = new List<byte>();
-      this.data = list;
-      list.AddRange((IEnumerable<byte>) data);
-      GC.KeepAlive((object) this);
+      this.data = new List<byte>();
+      this.data.AddRange(data);
     }
 
     public ByteArray() => this.data = new List<byte>();
 
     public int GetLength()
     {
-      List<byte> list = this.data;
-      if (list != null)
+      if (this.data != null)
       {
-        int count = list.Count;
-        GC.KeepAlive((object) this);
-        return count;
+        return this.data.Count;
       }
       throw new NullReferenceException();
     }
 
     public byte[] GetArray()
     {
-      List<byte> list = this.data;
-      if (list != null)
+      if (this.data != null)
       {
-        byte[] array = list.ToArray();
-        GC.KeepAlive((object) this);
-        return array;
+        return this.data.ToArray();
       }
       throw new NullReferenceException();
     }
@@ -74,14 +66,11 @@ namespace UsbLink
     {
       get
       {
-        List<byte> list = this.data;
-        if (list != null)
+        if (this.data != null)
         {
-          if (0 <= index && index < list.Count)
+          if (0 <= index && index < this.data.Count)
           {
-            byte num1 = this.data[index];
-            GC.KeepAlive((object) this);
-            return num1;
+            return this.data[index];
           }
           throw new IndexOutOfRangeException();
         }
@@ -89,10 +78,9 @@ namespace UsbLink
       }
       set
       {
-        List<byte> list = this.data;
-        if (list != null)
+        if (this.data != null)
         {
-          if (0 <= index && index < list.Count)
+          if (0 <= index && index < this.data.Count)
           {
             this.data[index] = value;
           }
@@ -110,11 +98,9 @@ namespace UsbLink
 
     public void Add(byte value)
     {
-      List<byte> list = this.data;
-      if (list != null)
+      if (this.data != null)
       {
-        list.Add(value);
-        GC.KeepAlive((object) this);
+        this.data.Add(value);
       }
       else
       {
@@ -128,11 +114,9 @@ namespace UsbLink
     /// </summary>
     public void Insert(int index, byte value)
     {
-      List<byte> list = this.data;
-      if (list != null)
+      if (this.data != null)
       {
-        list.Insert(index, value);
-        GC.KeepAlive((object) this);
+        this.data.Insert(index, value);
       }
       else
       {
@@ -142,13 +126,11 @@ namespace UsbLink
 
     public void Remove(int index)
     {
-      List<byte> list = this.data;
-      if (list != null)
+      if (this.data != null)
       {
-        if (0 <= index && index < list.Count)
+        if (0 <= index && index < this.data.Count)
         {
           this.data.RemoveAt(index);
-          GC.KeepAlive((object) this);
         }
         else
         {
@@ -163,11 +145,9 @@ namespace UsbLink
 
     public void Clear()
     {
-      List<byte> list = this.data;
-      if (list != null)
+      if (this.data != null)
       {
-        list.Clear();
-        GC.KeepAlive((object) this);
+        this.data.Clear();
       }
       else
       {
