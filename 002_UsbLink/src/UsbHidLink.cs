@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -175,7 +173,6 @@ namespace UsbLink
 
     public bool IsDeviceAttached
     {
-      [return: MarshalAs(UnmanagedType.U1)]
       get => this.isDeviceAttached;
     }
 
@@ -185,61 +182,58 @@ namespace UsbLink
     /// </summary>
     public unsafe UsbHidLink()
     {
-      bool flag = false;
+      bool constructed = false;
       try
       {
         this.InitializeComponent();
-        this.lockObject = (_RTL_CRITICAL_SECTION*) 0;
-        this.detailedInterfaceDataStructure = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
+        this.lockObject = null;
+        this.detailedInterfaceDataStructure = null;
         this.isDeviceAttached = false;
-        this.ReadRequestThread = (Thread) null;
-        this.WriteRequestThread = (Thread) null;
-        this.deviceQueryData = (ByteArray) null;
-        this.deviceReportData = (ByteArray) null;
-        flag = true;
+        this.ReadRequestThread = null;
+        this.WriteRequestThread = null;
+        this.deviceQueryData = null;
+        this.deviceReportData = null;
+        constructed = true;
       }
       finally
       {
         // If InitializeComponent throws, the base component is disposed before the exception
         // leaves the constructor.
-        if (!flag)
+        if (!constructed)
           base.Dispose(true);
       }
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool Init(string deviceAddress, ByteArray queryData)
     {
       this.deviceAddress = deviceAddress;
-      this.detailedInterfaceDataStructure = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
-      this.ReadRequestThread = (Thread) null;
-      this.WriteRequestThread = (Thread) null;
+      this.detailedInterfaceDataStructure = null;
+      this.ReadRequestThread = null;
+      this.WriteRequestThread = null;
       // The lock lives in unmanaged memory so it keeps a fixed address; Final deletes and frees
       // it, so Init and Final are meant to be called in pairs.
-      void* ptr = NativeMethods.malloc((UIntPtr) (uint) sizeof(_RTL_CRITICAL_SECTION));
-      this.lockObject = (_RTL_CRITICAL_SECTION*) ptr;
-      NativeMethods.InitializeCriticalSection((_RTL_CRITICAL_SECTION*) ptr);
+      this.lockObject = (_RTL_CRITICAL_SECTION*) NativeMethods.malloc((UIntPtr) (uint) sizeof(_RTL_CRITICAL_SECTION));
+      NativeMethods.InitializeCriticalSection(this.lockObject);
       this.isDeviceAttached = false;
-      _SP_DEVICE_INTERFACE_DETAIL_DATA_W* interfaceDataStructure = this.CheckIfPresentAndGetUSBDevicePath(deviceAddress);
-      this.detailedInterfaceDataStructure = interfaceDataStructure;
+      this.detailedInterfaceDataStructure = this.CheckIfPresentAndGetUSBDevicePath(deviceAddress);
       // A zero pointer means the device was not found; the link then stays detached and Init
       // returns false.
-      if ((IntPtr) interfaceDataStructure != IntPtr.Zero)
+      if (this.detailedInterfaceDataStructure != null)
       {
         // The device path is opened only to prove it can be reached with read and write access;
         // the handle is closed at once and the report is fetched from the detail structure.
-        void* handle = NativeMethods.CreateFileW(&interfaceDataStructure->DevicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE, (void*) 0, NativeMethods.OPEN_EXISTING, 0u, (void*) 0);
+        void* handle = NativeMethods.CreateFileW(&this.detailedInterfaceDataStructure->DevicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE, null, NativeMethods.OPEN_EXISTING, 0u, null);
         // CreateFileW signals failure with INVALID_HANDLE_VALUE (-1), not with a null handle.
-        if (!((IntPtr) handle == new IntPtr(-1)))
+        if ((IntPtr) handle != new IntPtr(-1))
         {
           NativeMethods.CloseHandle(handle);
-          ByteArray element = new ByteArray();
+          ByteArray report = new ByteArray();
           // The query and its reply are kept, and the link is marked attached, only when the
           // report exchange succeeds; otherwise both fields keep their earlier values.
-          if (this.GetDeviceReport(this.detailedInterfaceDataStructure, queryData, ref element))
+          if (this.GetDeviceReport(this.detailedInterfaceDataStructure, queryData, ref report))
           {
             this.deviceQueryData = queryData;
-            this.deviceReportData = element;
+            this.deviceReportData = report;
             this.DeviceAttached();
             this.isDeviceAttached = true;
           }
@@ -248,7 +242,6 @@ namespace UsbLink
       return this.isDeviceAttached;
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool Final()
     {
       // Final returns false without cleanup when Init never ran or another thread holds the lock,
@@ -260,22 +253,19 @@ namespace UsbLink
         try
         {
           this.isDeviceAttached = false;
-          void* memblock;
           // The detail structure is unmanaged and is released with the same runtime free that
           // DeviceRemoved uses; the pointer is zeroed so a later free cannot run twice.
-          if ((memblock = (void*) this.detailedInterfaceDataStructure) != null)
+          if (this.detailedInterfaceDataStructure != null)
           {
-            NativeMethods.free(memblock);
-            this.detailedInterfaceDataStructure = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
+            NativeMethods.free(this.detailedInterfaceDataStructure);
+            this.detailedInterfaceDataStructure = null;
           }
-          this.deviceQueryData = (ByteArray) null;
-          this.deviceReportData = (ByteArray) null;
-          GC.KeepAlive((object) this);
+          this.deviceQueryData = null;
+          this.deviceReportData = null;
           return true;
         }
         catch (Exception)
         {
-          GC.KeepAlive((object) this);
         }
         return false;
       }
@@ -283,8 +273,8 @@ namespace UsbLink
       {
         NativeMethods.LeaveCriticalSection(this.lockObject);
         NativeMethods.DeleteCriticalSection(this.lockObject);
-        NativeMethods.free((void*) this.lockObject);
-        this.lockObject = (_RTL_CRITICAL_SECTION*) 0;
+        NativeMethods.free(this.lockObject);
+        this.lockObject = null;
       }
     }
 
@@ -294,11 +284,10 @@ namespace UsbLink
     /// </summary>
     private unsafe void DeviceRemoved()
     {
-      void* memblock;
-      if ((memblock = (void*) this.detailedInterfaceDataStructure) == null)
+      if (this.detailedInterfaceDataStructure == null)
         return;
-      NativeMethods.free(memblock);
-      this.detailedInterfaceDataStructure = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
+      NativeMethods.free(this.detailedInterfaceDataStructure);
+      this.detailedInterfaceDataStructure = null;
     }
 
     private void DeviceAttached()
@@ -309,7 +298,6 @@ namespace UsbLink
     {
       if (this.components != null)
         this.components.Dispose();
-      GC.KeepAlive((object) this);
     }
 
     private void InitializeComponent()
@@ -320,8 +308,7 @@ namespace UsbLink
     /// Only managed child components are disposed here; the native lock and detail structure are
     /// released only by Final.
     /// </summary>
-    [HandleProcessCorruptedStateExceptions]
-    protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected override void Dispose(bool disposing)
     {
       if (disposing)
       {
