@@ -16,7 +16,7 @@ namespace UsbLink
     {
       List<IntPtr> details = UsbHidLink.GetPresentInterfaceDetails();
       if (details == null)
-        return (DeviceReport[]) null;
+        return null;
       List<DeviceReport> devices = new List<DeviceReport>();
       using (UsbHidLink link = new UsbHidLink())
       {
@@ -46,17 +46,17 @@ namespace UsbLink
     /// </summary>
     public int ExecuteReadRequest(ByteArray request, ref ByteArray reply, int timeout)
     {
-      ByteArray element = new ByteArray();
-      int result = this.ExecuteRequest(request, element, timeout);
+      ByteArray received = new ByteArray();
+      int result = this.ExecuteRequest(request, received, timeout);
       if (result == 0)
-        reply = element;
+        reply = received;
       return result;
     }
 
     /// <summary>
     /// Writes request without reading a reply; same result as ExecuteReadRequest.
     /// </summary>
-    public int ExecuteWriteRequest(ByteArray request, int timeout) => this.ExecuteRequest(request, (ByteArray) null, timeout);
+    public int ExecuteWriteRequest(ByteArray request, int timeout) => this.ExecuteRequest(request, null, timeout);
 
     /// <summary>
     /// The UI thread's ping and a worker's update can overlap, so requests go one at a time
@@ -85,7 +85,7 @@ namespace UsbLink
     /// </summary>
     private unsafe _SP_DEVICE_INTERFACE_DETAIL_DATA_W* CheckIfPresentAndGetUSBDevicePath(string deviceAddress)
     {
-      _SP_DEVICE_INTERFACE_DETAIL_DATA_W* found = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0;
+      _SP_DEVICE_INTERFACE_DETAIL_DATA_W* found = null;
       List<IntPtr> details = UsbHidLink.GetPresentInterfaceDetails();
       if (details != null)
       {
@@ -113,21 +113,21 @@ namespace UsbLink
     {
       Guid hidGuid;
       NativeMethods.HidD_GetHidGuid(&hidGuid);
-      void* deviceInfoSet = NativeMethods.SetupDiGetClassDevsW(&hidGuid, (char*) 0, (void*) 0, NativeMethods.DIGCF_PRESENT | NativeMethods.DIGCF_DEVICEINTERFACE);
+      void* deviceInfoSet = NativeMethods.SetupDiGetClassDevsW(&hidGuid, null, null, NativeMethods.DIGCF_PRESENT | NativeMethods.DIGCF_DEVICEINTERFACE);
       if ((IntPtr) deviceInfoSet == new IntPtr(-1))
-        return (List<IntPtr>) null;
+        return null;
       List<IntPtr> details = new List<IntPtr>();
       _SP_DEVICE_INTERFACE_DATA interfaceData = new _SP_DEVICE_INTERFACE_DATA();
       interfaceData.cbSize = (uint) sizeof(_SP_DEVICE_INTERFACE_DATA);
-      for (uint index = 0; NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoSet, (void*) 0, &hidGuid, index, &interfaceData) != 0; ++index)
+      for (uint index = 0; NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoSet, null, &hidGuid, index, &interfaceData) != 0; ++index)
       {
         uint requiredSize = 0;
-        NativeMethods.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) 0, 0u, &requiredSize, (void*) 0);
+        NativeMethods.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, null, 0u, &requiredSize, null);
         _SP_DEVICE_INTERFACE_DETAIL_DATA_W* detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*) NativeMethods.malloc((UIntPtr) requiredSize);
         // cbSize is the size of the fixed part as SetupAPI packs it: 8 in a 64-bit process, 6 in
         // a 32-bit one.
         detail->cbSize = IntPtr.Size == 8 ? 8u : 6u;
-        if (NativeMethods.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, detail, requiredSize, (uint*) 0, (void*) 0) != 0)
+        if (NativeMethods.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, detail, requiredSize, null, null) != 0)
           details.Add((IntPtr) detail);
         else
           NativeMethods.free((void*) detail);
@@ -144,7 +144,7 @@ namespace UsbLink
     /// </summary>
     private unsafe int Transfer(_SP_DEVICE_INTERFACE_DETAIL_DATA_W* detail, ByteArray request, ByteArray reply, int timeout)
     {
-      void* handle = NativeMethods.CreateFileW(&detail->DevicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE, (void*) 0, NativeMethods.OPEN_EXISTING, 0u, (void*) 0);
+      void* handle = NativeMethods.CreateFileW(&detail->DevicePath, NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE, NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE, null, NativeMethods.OPEN_EXISTING, 0u, null);
       if ((IntPtr) handle == new IntPtr(-1))
       {
         this.DeviceRemoved();
@@ -158,24 +158,24 @@ namespace UsbLink
         bool written = false;
         uint read = 0;
         Stopwatch watch = Stopwatch.StartNew();
-        this.WriteRequestThread = new Thread((ThreadStart) (() =>
+        this.WriteRequestThread = new Thread(() =>
         {
           uint count;
           fixed (byte* data = output)
-            written = NativeMethods.WriteFile((void*) device, (void*) data, (uint) output.Length, &count, (void*) 0) != 0 && count == output.Length;
-        }));
+            written = NativeMethods.WriteFile((void*) device, data, (uint) output.Length, &count, null) != 0 && count == output.Length;
+        });
         this.WriteRequestThread.IsBackground = true;
         this.WriteRequestThread.Start();
         if (!this.WriteRequestThread.Join(timeout) || !written)
           return 2;
         if (reply == null)
           return 0;
-        this.ReadRequestThread = new Thread((ThreadStart) (() =>
+        this.ReadRequestThread = new Thread(() =>
         {
           uint count;
           fixed (byte* data = input)
-            read = NativeMethods.ReadFile((void*) device, (void*) data, (uint) input.Length, &count, (void*) 0) != 0 ? count : 0u;
-        }));
+            read = NativeMethods.ReadFile((void*) device, data, (uint) input.Length, &count, null) != 0 ? count : 0u;
+        });
         this.ReadRequestThread.IsBackground = true;
         this.ReadRequestThread.Start();
         if (!this.ReadRequestThread.Join(Math.Max(0, timeout - (int) watch.ElapsedMilliseconds)) || read == 0)
