@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
-using DRCACUpdate;
 using Utilities;
 
 namespace DRCACUpdate
@@ -98,7 +97,7 @@ namespace DRCACUpdate
                     // Parsed as hexadecimal, with an optional "0x" prefix: "8000" gives 0x8000
                     // (32768). A trailing line break, spaces or a byte-order mark make Convert
                     // throw, and that ends in "corrupted file".
-                    microStartAddress = Convert.ToUInt32(Encoding.Default.GetString(b), 16); ;
+                    microStartAddress = Convert.ToUInt32(Encoding.Default.GetString(b), 16);
                     microStartAddressStream.Dispose();
                 }
 

@@ -222,7 +222,7 @@ namespace DRCACUpdate
                                                     {
                                                         // Integer percent of acknowledged rows: row 50 of
                                                         // 200 reports 25.
-                                                        updateProgressCallback?.Invoke((int)((double)(i + 1) / (double)binMicroImage.Rows.Length * 100));
+                                                        updateProgressCallback?.Invoke((int)((double)(i + 1) / binMicroImage.Rows.Length * 100));
                                                         // 5 ms pause between rows.
                                                         Thread.Sleep(5);
                                                     }
