@@ -80,7 +80,7 @@ namespace UsbLink
     }
 
     /// <summary>
-    /// The detail of the present HID interface whose path is deviceAddress, in any case; 0 when
+    /// The detail of the present HID interface whose path is deviceAddress, in any case; null when
     /// there is none. It is allocated with malloc, since Final and DeviceRemoved free it.
     /// </summary>
     private unsafe _SP_DEVICE_INTERFACE_DETAIL_DATA_W* CheckIfPresentAndGetUSBDevicePath(string deviceAddress)
